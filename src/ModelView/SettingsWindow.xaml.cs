@@ -8,7 +8,6 @@
  */
 using ObdaRia.Comunication;
 using ObdaRia.Properties;
-using ObdaRia.Serial;
 using Microsoft.Win32;
 using System.Collections.ObjectModel;
 using System.Diagnostics;

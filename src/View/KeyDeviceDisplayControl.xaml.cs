@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ObdaRia.Comunication;
-using ObdaRia.Db;
 using ObdaRia.ModelView;
 using ObdaRia.Properties;
 

@@ -129,7 +129,7 @@ namespace ObdaRia.utilities
 
             // Once the user chose the local copy, no prompt appears while the device fingerprint
             // stays unchanged, even if local files have changed since.
-            if (cached != null && cached.Resolution == ConfigSyncResolution.UsedPc
+            if (cached != null && cached.Resolution == ConfigSyncResolution.KeptPc
                 && !string.IsNullOrEmpty(cached.DeviceFingerprint)
                 && cached.DeviceFingerprint == analysis.DeviceFingerprint)
                 return false;
