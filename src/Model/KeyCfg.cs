@@ -147,7 +147,7 @@ namespace ObdaRia.Model
         /// caller skips the line. These ids must match the "ACT x" prefixes that the subclasses
         /// write.
         /// </summary>
-        KeyAction? CreateActionAccordingly(char act_id)
+        internal static KeyAction? CreateActionAccordingly(char act_id)
         {
             KeyAction? ka = null;
             switch (act_id)
