@@ -549,5 +549,53 @@ namespace ObdaRia
         }
 
         #endregion
+
+        #region Presets, layouts and dynamic profiles
+
+        private void ImportKeyCfg_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HasDeviceAndKey())
+            {
+                return;
+            }
+            new ImportKeyCfgWindow(activeDevice.Id, localData.profile_id, localData.key_id) { Owner = this }.ShowDialog();
+            // The import wrote the key's config and icon files; the editor and display read them again.
+            LoadKey(localData.key_id);
+            display?.UpdateActiveKeyIconInternal(new KeyIcon(localData.profile_id, localData.key_id, activeDevice.Id));
+        }
+
+        private void ExportKeyCfg_Click(object sender, RoutedEventArgs e)
+        {
+            new ExportKeyCfgWindow { Owner = this }.ShowDialog();
+        }
+
+        private async void ImportLayout_Click(object sender, RoutedEventArgs e)
+        {
+            Device dev = activeDevice;
+            if (dev == null)
+            {
+                MessageBox.Show(Resource.NoActiveDeviceToConfigHint, Resource.NoActiveDeviceSelectedCaption);
+                return;
+            }
+            if (new ImportProfilePresetsWindow(dev) { Owner = this }.ShowDialog() != true)
+            {
+                return;
+            }
+            // The dialog added the profile, copied the layout's files into it and made it active.
+            localData.profile_id = dev.ActiveProfileId;
+            dev.GetProfile(localData.profile_id)?.EachKeyDo(key => key.ImportConfigFile());
+            display?.UpdateProfileControlProperties();
+            display?.UpdateIconInternal();
+            display?.OnProfileSwitchedSyncKeyVisual();
+            LoadKey(localData.key_id);
+            await SaveLayoutToDevice(dev, localData.profile_id);
+        }
+
+        private void DynamicProfileSetup_Click(object sender, RoutedEventArgs e)
+        {
+            new DynamicProfileSetup(devicesManager) { Owner = this }.ShowDialog();
+        }
+
+        #endregion
     }
 }

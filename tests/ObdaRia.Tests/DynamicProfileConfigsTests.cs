@@ -26,5 +26,21 @@ namespace ObdaRia.Tests
             Assert.Equal(1, reloaded.FindProfileByCaption("Halo"));
             Assert.Equal(3, reloaded.FindProfileByCaption("Outlook"));
         }
+
+        [Fact]
+        public void UpdateAndFindProfileByCaption()
+        {
+            var configs = new DynamicProfileConfigs(NewDeviceId());
+            configs.Update(1, "Editor", new[] { "Notepad", "Word" });
+            configs.Update(2, "Browser", new[] { "Chrome" });
+            configs.Update(3, "Docs", new[] { "word" });
+
+            // "word" went to profile 3, taking profile 1's whole rule with it.
+            Assert.Equal(3, configs.FindProfileByCaption("Report - Word"));
+            Assert.Equal(0, configs.FindProfileByCaption("Untitled - Notepad"));
+            // Both remaining rules match; the earlier one in the list wins.
+            Assert.Equal(2, configs.FindProfileByCaption("Word docs in Chrome"));
+            Assert.Equal(0, configs.FindProfileByCaption("Calculator"));
+        }
     }
 }
