@@ -118,6 +118,7 @@ namespace ObdaRia
             {
                 SetActiveDevice(dev);
             }
+            SyncOnConnect(dev);
         }
 
         public string GetLastActiveWindowCaption()
@@ -594,6 +595,198 @@ namespace ObdaRia
         private void DynamicProfileSetup_Click(object sender, RoutedEventArgs e)
         {
             new DynamicProfileSetup(devicesManager) { Owner = this }.ShowDialog();
+        }
+
+        #endregion
+
+        #region Keypad commands, settings, config sync and help
+
+        /// <summary>
+        /// The active device, or null after telling the user that none is selected.
+        /// </summary>
+        private Device RequireActiveDevice()
+        {
+            if (activeDevice == null)
+            {
+                MessageBox.Show(Resource.NoActiveDeviceSelected, Resource.NoActiveDeviceSelectedCaption);
+            }
+            return activeDevice;
+        }
+
+        private static char TypeOf(Device dev)
+        {
+            return string.IsNullOrEmpty(dev.Type) ? '0' : dev.Type[0];
+        }
+
+        private void RgbSettings_Click(object sender, RoutedEventArgs e)
+        {
+            if (RequireActiveDevice() is Device dev)
+            {
+                new RGBSettingsWindow(dev) { Owner = this }.ShowDialog();
+            }
+        }
+
+        private void Rotate_Click(object sender, RoutedEventArgs e)
+        {
+            if (RequireActiveDevice() is not Device dev)
+            {
+                return;
+            }
+            var window = new RotatScreenSelectWindow { Owner = this };
+            window.ShowDialog();
+            char[] rotations = { Device.rotate_0, Device.rotate_90, Device.rotate_270 };
+            int selection = window.GetSelection();
+            if (selection >= 0 && selection < rotations.Length)
+            {
+                dev.SetRotate(rotations[selection]);
+            }
+        }
+
+        private void BrightTheme_Click(object sender, RoutedEventArgs e)
+        {
+            SetTheme(true);
+        }
+
+        private void DarkTheme_Click(object sender, RoutedEventArgs e)
+        {
+            SetTheme(false);
+        }
+
+        private void SetTheme(bool bright)
+        {
+            if (RequireActiveDevice() is not Device dev)
+            {
+                return;
+            }
+            if (!Device.SupportsBrightDarkThemeType(TypeOf(dev)))
+            {
+                MessageBox.Show(Resource.ThememNotSupported);
+                return;
+            }
+            dev.SetBrightTheme(bright);
+        }
+
+        private void ClearPairedDongle_Click(object sender, RoutedEventArgs e)
+        {
+            if (RequireActiveDevice() is not Device dev)
+            {
+                return;
+            }
+            if (dev.IsDongle())
+            {
+                MessageBox.Show(Resource.OnlyWiredKeyboardCanClearPairedDongle);
+                return;
+            }
+            dev.ClearPairedDongle();
+        }
+
+        private void Upgrade_Click(object sender, RoutedEventArgs e)
+        {
+            if (RequireActiveDevice() is not Device dev)
+            {
+                return;
+            }
+            bool usbCopy = Device.UsesUsbCopyFirmwareUpgrade(TypeOf(dev));
+            if (!Confirm(usbCopy ? Resource.UpgradeFirmwareConfirmUsbCopy : Resource.UpgradeFirmwareConfirm, Resource.UpgradeFirmwareTitle))
+            {
+                return;
+            }
+            if (usbCopy)
+            {
+                dev.UpdateFirmwareViaUsbCopy();
+            }
+            else
+            {
+                var settings = new Settings();
+                settings.Load();
+                dev.UpdateFirmware(settings.Ssid, settings.Pw);
+            }
+        }
+
+        private void Settings_Click(object sender, RoutedEventArgs e)
+        {
+            new SettingsWindow { Owner = this }.ShowDialog();
+        }
+
+        private void GettingStarted_Click(object sender, RoutedEventArgs e)
+        {
+            GettingStartedWizardWindow.Show(this);
+        }
+
+        private async void SynCfgToPc_Click(object sender, RoutedEventArgs e)
+        {
+            if (RequireActiveDevice() is Device dev && Confirm(Resource.SynCfgToPcConfirmContent, Resource.SynCfgToPcConfirmCaption))
+            {
+                var settings = new Settings();
+                settings.Load();
+                await SyncFromDevice(dev, settings);
+            }
+        }
+
+        /// <summary>
+        /// Compares the keypad's configs with the PC's copy and asks the user what to do, unless
+        /// they agree or the same pair of fingerprints was answered before.
+        /// </summary>
+        private async void SyncOnConnect(Device dev)
+        {
+            ConfigSyncAnalysis analysis = DeviceConfigSyncHelper.Analyze(dev);
+            if (analysis.Status == ConfigSyncStatus.NoDeviceVolume && !dev.IsDongle())
+            {
+                MessageBox.Show(Resource.ConfigSyncNoVolumeWarning);
+            }
+            var settings = new Settings();
+            settings.Load();
+            if (!DeviceConfigSyncHelper.ShouldPrompt(analysis, settings.GetSyncState(dev.Id)))
+            {
+                return;
+            }
+            switch (ConfigSyncPromptWindow.Show(this, analysis))
+            {
+                case ConfigSyncPromptResult.SyncFromDevice:
+                    await SyncFromDevice(dev, settings);
+                    break;
+                case ConfigSyncPromptResult.KeepPc:
+                    settings.SetSyncState(dev.Id, analysis.DeviceFingerprint, analysis.PcFingerprint, ConfigSyncResolution.KeptPc);
+                    break;
+                case ConfigSyncPromptResult.Declined:
+                    settings.SetSyncState(dev.Id, analysis.DeviceFingerprint, analysis.PcFingerprint, ConfigSyncResolution.Declined);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Copies the keypad's configs and icons to the PC off the UI thread with progress, then
+        /// records the new state and reloads the keys, the display and the editor.
+        /// </summary>
+        private async Task SyncFromDevice(Device dev, Settings settings)
+        {
+            var progress = new SaveToDeviceProgressWindow { Owner = this, Title = Resource.SynCfgToPcProgressTitle };
+            progress.ReportCopyProgress(0, 1, Resource.SynCfgToPcProgressPreparing);
+            progress.Show();
+            IsEnabled = false;
+            bool ok;
+            try
+            {
+                ok = await Task.Run(() => DeviceConfigSyncHelper.ApplySyncFromDevice(dev, file =>
+                    Dispatcher.Invoke(() => progress.ReportCopyProgress(file.Current, file.Total, Resource.SynCfgToPcProgressCopying + " " + file.FileName))));
+            }
+            finally
+            {
+                IsEnabled = true;
+                progress.Close();
+            }
+            if (!ok)
+            {
+                MessageBox.Show(Resource.SynCfgToPcFailedContent);
+                return;
+            }
+            DeviceConfigSyncHelper.UpdateSyncStateAfterDeviceSync(settings, dev);
+            dev.GetAllKeyCfgs();
+            if (dev == activeDevice)
+            {
+                display?.UpdateIconInternal();
+                LoadKey(localData.key_id);
+            }
         }
 
         #endregion
