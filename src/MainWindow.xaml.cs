@@ -113,7 +113,6 @@ namespace ObdaRia
         {
             // Id arrives only now, so the dynamic profile rules are loaded again for it.
             activeWindowHelper.ReloadConfig();
-            ui_devices.Items.Refresh();
             if (dev == activeDevice)
             {
                 SetActiveDevice(dev);
@@ -190,9 +189,11 @@ namespace ObdaRia
             LoadKey(keyId);
         }
 
+        /// <summary>
+        /// The display has already redrawn the new profile's icons; the editor loads its key.
+        /// </summary>
         private void Display_ProfileChanged(object sender, int profileId)
         {
-            display?.UpdateIconInternal();
             LoadKey(localData.key_id);
         }
 
