@@ -144,7 +144,7 @@ namespace ObdaRia
         }
 
         /// <summary>
-        /// Makes dev the active device and, once its type is known, shows a fresh display for it
+        /// Makes dev the active device and, once its id is known, shows a fresh display for it
         /// on the device's active profile; null removes the display.
         /// </summary>
         private void SetActiveDevice(Device dev)
@@ -154,7 +154,7 @@ namespace ObdaRia
             ShowKey(null);
             display = null;
             ui_device_display.Content = null;
-            if (dev == null || string.IsNullOrEmpty(dev.Type))
+            if (dev == null || string.IsNullOrEmpty(dev.Id))
             {
                 return;
             }
@@ -583,8 +583,8 @@ namespace ObdaRia
             {
                 return;
             }
-            // The dialog added the profile, copied the layout's files into it and made it active.
-            localData.profile_id = dev.ActiveProfileId;
+            // The dialog added the profile as the last one and copied the layout's files into it.
+            localData.profile_id = dev.GetNumOfProfiles();
             dev.GetProfile(localData.profile_id)?.EachKeyDo(key => key.ImportConfigFile());
             display?.UpdateProfileControlProperties();
             display?.UpdateIconInternal();

@@ -285,11 +285,12 @@ namespace ObdaRia.Comunication
 
         /// <summary>
         /// Stops and drops every known device whose COM port is no longer in the scan, and queues
-        /// onRemoved for each of them.
+        /// onRemoved for each of them. A scan that finds no port counts as empty, so unplugging the
+        /// last keypad removes it too.
         /// </summary>
         public void RemoveDeviceIfNeeded(string driverName)
         {
-            List<DevicePort.UsbPortInfo> ports = GetUsbPorts();
+            List<DevicePort.UsbPortInfo> ports = GetUsbPorts() ?? new();
 
             SyncUsbPidForKnownDevices(ports);
 
