@@ -88,7 +88,7 @@ namespace ObdaRia.Model
             }
             else if (Parameter.Equals("MMOUSE"))
             {
-                sim.Mouse.XButtonClick(2);
+                sim.Mouse.MiddleButtonClick();
             }
             else if (Parameter.Contains("MOUSE_WHEEL"))
             {

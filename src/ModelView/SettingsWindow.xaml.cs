@@ -81,7 +81,7 @@ namespace ObdaRia.ModelView
         private void Auto_Start_Checked(object sender, RoutedEventArgs e)
         {
             var startupKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-            var pathToExe = Assembly.GetExecutingAssembly().Location;
+            var pathToExe = Environment.ProcessPath;
 
             Trace.WriteLine("Auto_Start_Checked path=" + pathToExe);
 

@@ -63,7 +63,7 @@ namespace WindowsInput
     public class MouseSimulator
     {
         const uint MOVE = 0x0001, LEFTDOWN = 0x0002, LEFTUP = 0x0004, RIGHTDOWN = 0x0008, RIGHTUP = 0x0010;
-        const uint XDOWN = 0x0080, XUP = 0x0100, WHEEL = 0x0800, ABSOLUTE = 0x8000;
+        const uint MIDDLEDOWN = 0x0020, MIDDLEUP = 0x0040, WHEEL = 0x0800, ABSOLUTE = 0x8000;
         const int WHEEL_DELTA = 120;
 
         public MouseSimulator LeftButtonClick()
@@ -84,9 +84,9 @@ namespace WindowsInput
             return this;
         }
 
-        public MouseSimulator XButtonClick(int buttonId)
+        public MouseSimulator MiddleButtonClick()
         {
-            NativeInput.Send(NativeInput.Mouse(0, 0, buttonId, XDOWN), NativeInput.Mouse(0, 0, buttonId, XUP));
+            NativeInput.Send(NativeInput.Mouse(0, 0, 0, MIDDLEDOWN), NativeInput.Mouse(0, 0, 0, MIDDLEUP));
             return this;
         }
 
