@@ -2,7 +2,7 @@
  * The main window. It owns the DevicesManager that finds keypads, the collection of connected
  * devices that the list shows and ActiveWindowHelper watches, the ActiveWindowHelper itself and
  * the LocalData of the current selection. The user makes one listed keypad the active device;
- * GetActiveDevice returns it, and once its type is known its display (keys, knobs, profiles) is
+ * GetActiveDevice returns it, and once its id is known its display (keys, knobs, profiles) is
  * shown. Clicking a key loads it into the key editor: its actions, alias, HID mode and icon, saved
  * to the keypad one key or the whole layout at a time. Other classes call back through
  * Application.Current.MainWindow: DevicesManager on insert and removal, Device after
@@ -212,12 +212,7 @@ namespace ObdaRia
             new DynamicProfileConfigs(dev.Id).SwapProfileIds(e.ProfileIdA, e.ProfileIdB);
             activeWindowHelper.ReloadConfig();
             // The files on the PC were swapped; the keypad's copies of both profiles are rewritten.
-            var keys = new List<(int profile, int key)>();
-            foreach (int profile in new[] { e.ProfileIdA, e.ProfileIdB })
-            {
-                keys.AddRange(Enumerable.Range(1, dev.GetSaveKeySlotCount()).Select(key => (profile, key)));
-            }
-            await SaveKeysToDevice(dev, keys);
+            await SaveLayoutToDevice(dev, e.ProfileIdA, e.ProfileIdB);
             display?.UpdateIconInternal();
             display?.OnProfileSwitchedSyncKeyVisual();
             LoadKey(localData.key_id);
@@ -544,9 +539,9 @@ namespace ObdaRia
             MessageBox.Show(Resource.SaveLayoutSuccessText);
         }
 
-        private Task SaveLayoutToDevice(Device dev, int profileId)
+        private Task SaveLayoutToDevice(Device dev, params int[] profileIds)
         {
-            var keys = Enumerable.Range(1, dev.GetSaveKeySlotCount()).Select(key => (profileId, key)).ToList();
+            var keys = profileIds.SelectMany(profile => Enumerable.Range(1, dev.GetSaveKeySlotCount()).Select(key => (profile, key))).ToList();
             return SaveKeysToDevice(dev, keys);
         }
 
