@@ -253,11 +253,16 @@ namespace ObdaRia.Communication
                                 _device.GetActiveKey()?.OnGotAlias("");
                                 break;
                             case 'd':
-                                // The 'd' line holds the first part of a script. Whatever has
-                                // arrived after it is taken with ReadExisting and joined with a
-                                // newline, so only bytes already buffered at that moment are
-                                // included.
+                                // The 'd' line holds the first part of a script. The rest is
+                                // read until the port stays quiet for 100 ms, so lines still on
+                                // their way are included, and joined to it with a newline.
                                 string script = _port.ReadExisting();
+                                Thread.Sleep(100);
+                                while (_port.BytesToRead > 0)
+                                {
+                                    script += _port.ReadExisting();
+                                    Thread.Sleep(100);
+                                }
                                 _device.GetActiveKey()?.OnGotScript(content + "\n" + script);
                                 break;
                             case 'f':

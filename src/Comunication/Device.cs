@@ -1171,10 +1171,10 @@ namespace ObdaRia.Comunication
 
         /// <summary>
         /// Deletes an existing target first, because File.Copy without the overwrite flag fails
-        /// when the destination exists. Errors are traced and swallowed, so the caller carries on
-        /// with the next file.
+        /// when the destination exists. Errors are traced and give false, so the caller carries on
+        /// with the next file and can still report the failure.
         /// </summary>
-        private void OverideCopy(string src, string dst)
+        private bool OverideCopy(string src, string dst)
         {
             Trace.WriteLine("OverideCopy : " + src + " -> " + dst);
             try
@@ -1188,7 +1188,9 @@ namespace ObdaRia.Comunication
             catch(Exception ex)
             {
                 Trace.WriteLine(ex);
+                return false;
             }
+            return true;
         }
         /// <summary>
         /// Progress for one file: Current is 1-based, Total is the number of files collected, and
@@ -1242,6 +1244,7 @@ namespace ObdaRia.Comunication
                 }
 
                 int total = pairs.Count;
+                bool copied = true;
                 for (int i = 0; i < pairs.Count; i++)
                 {
                     (string Src, string Dst, bool IsIcon) item = pairs[i];
@@ -1255,10 +1258,10 @@ namespace ObdaRia.Comunication
                         IsIcon = item.IsIcon,
                     });
                     Trace.WriteLine("Syn2Computer : " + item.Src + " -> " + item.Dst);
-                    OverideCopy(item.Src, item.Dst);
+                    copied &= OverideCopy(item.Src, item.Dst);
                 }
 
-                return true;
+                return copied;
             }
             catch (Exception ex)
             {

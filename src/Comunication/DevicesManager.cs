@@ -54,8 +54,12 @@ namespace ObdaRia.Comunication
             _watcher.Start();
 
             // Initial scan for keypads that were attached before listening began; these devices
-            // get an empty driver name.
-            CreateDeviceIfNeeded("");
+            // get an empty driver name. The lock keeps it from running beside a scan on the
+            // watcher's thread.
+            lock (_devices)
+            {
+                CreateDeviceIfNeeded("");
+            }
         }
 
         public void StopListening()
@@ -69,7 +73,9 @@ namespace ObdaRia.Comunication
         /// </summary>
         private void watcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            string driverName = e.NewEvent.Properties["DriveName"].Value.ToString();
+            // Win32_DeviceChangeEvent carries no drive name, so, as in the initial scan, the device
+            // gets an empty one; FindDeviceVolume fills it in after authentication.
+            string driverName = string.Empty;
             EventType type = (EventType)Convert.ToInt16(e.NewEvent.Properties["EventType"].Value);
             if (EventType.Inserted == type)
             {
@@ -85,11 +91,17 @@ namespace ObdaRia.Comunication
 
         private void onUsbInserted(string driveName)
         {
-            CreateDeviceIfNeeded(driveName);
+            lock (_devices)
+            {
+                CreateDeviceIfNeeded(driveName);
+            }
         }
         private void onUsbRemoved(string driveName)
         {
-            RemoveDeviceIfNeeded(driveName);
+            lock (_devices)
+            {
+                RemoveDeviceIfNeeded(driveName);
+            }
         }
 
         /// <summary>
@@ -120,7 +132,7 @@ namespace ObdaRia.Comunication
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'"))
             {
 
-                ManagementObjectCollection objCollection = searcher.Get();
+                using ManagementObjectCollection objCollection = searcher.Get();
 
                 int k = 0;
 
@@ -179,6 +191,7 @@ namespace ObdaRia.Comunication
                             k++;
                         }
                     }
+                    obj.Dispose();
                 }
             }
 
@@ -298,9 +311,8 @@ namespace ObdaRia.Comunication
             {
                 Trace.WriteLine("num of nexmacroPorts : " + ports.Count.ToString());
 
-                // Equal counts are taken to mean nothing was removed, and the per-device check is
-                // skipped.
-                if (ports.Count == _devices.Count) return;
+                // Nothing was removed when every known device's port is still in the scan.
+                if (_devices.TrueForAll(device => InnexmacroPortsList(device.Com, ports))) return;
 
                 for (int index = 0; index < _devices.Count; index++)
                 {

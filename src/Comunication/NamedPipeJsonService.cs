@@ -21,7 +21,7 @@ namespace ObdaRia.Comunication
 {
     /// <summary>
     /// Carries one decoded frame: the header fields exactly as read, the payload as text, and the
-    /// parsed JsonDocument, which is IDisposable.
+    /// parsed JsonDocument, which the service disposes once the handlers return.
     /// </summary>
     public sealed class PipeJsonMessageEventArgs : EventArgs
     {
@@ -336,8 +336,11 @@ namespace ObdaRia.Comunication
                         // An exception from a handler ends only this message; the inner loop keeps
                         // parsing whatever remains in pending.
                         Log($"MessageReceived handler error: {ex}");
-                        doc.Dispose();
                         // continue processing next messages
+                    }
+                    finally
+                    {
+                        doc.Dispose();
                     }
                 }
             }

@@ -40,8 +40,8 @@ namespace ObdaRia.Comunication
         private static PcStatusOnlyTime pcTime = new PcStatusOnlyTime();
 
         /// <summary>
-        /// Converts the current time to the zone named by Settings.TzId and returns it as Unix
-        /// seconds. An unknown zone is logged and returns 0.
+        /// Converts the current time to the zone named by Settings.TzId and returns that wall-clock
+        /// time as Unix seconds. An unknown zone is logged and returns 0.
         /// </summary>
         static private long GetUnixTime()
         {
@@ -54,7 +54,9 @@ namespace ObdaRia.Comunication
             try
             {
                 DateTime localTime = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(currentTime, st.TzId);
-                unixTimeStamp = ((DateTimeOffset)localTime).ToUnixTimeSeconds();
+                // The zone's wall-clock time is sent as if it were UTC; without the kind set to
+                // UTC the cast would apply this machine's own offset.
+                unixTimeStamp = ((DateTimeOffset)DateTime.SpecifyKind(localTime, DateTimeKind.Utc)).ToUnixTimeSeconds();
             }
             catch (TimeZoneNotFoundException)
             {
@@ -123,8 +125,10 @@ namespace ObdaRia.Comunication
             {
                 if (_data_ready)
                 {
-                    Send(COMport);
+                    // Cleared before sending, so JSON stored by SetDataReady during Send goes out
+                    // on the next call.
                     _data_ready = false;
+                    Send(COMport);
                 }
             }
 

@@ -72,13 +72,16 @@ namespace ObdaRia.utilities
         public void ReloadConfig()
         {
             IsReloadingConfig = true;
-            DPCs.Clear();
+            // The configs are built in a new list that replaces DPCs only when complete, so the
+            // monitor thread never enumerates a list that is being changed.
+            var dpcs = new List<DynamicProfileConfigs>();
             foreach (var dev in Devices)
             {
                 var dpc = new DynamicProfileConfigs(dev.Id);
-                DPCs.Add(dpc);
+                dpcs.Add(dpc);
                 Trace.WriteLine("为设备" + dev.Id + "加载动态布局配置");
             }
+            DPCs = dpcs;
             IsReloadingConfig = false;
         }
 

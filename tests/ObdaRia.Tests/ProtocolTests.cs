@@ -1,10 +1,12 @@
 /*
- * The keypad protocol: the command frames Command2Device builds and the reply lines RspFromDevice
- * classifies.
+ * The keypad protocol: the command frames Command2Device builds, the reply lines RspFromDevice
+ * classifies and the time PcInfo sends.
  */
 using System.Text;
+using System.Text.Json;
 using ObdaRia.Communication;
 using ObdaRia.Comunication;
+using ObdaRia.ModelView;
 using Xunit;
 
 namespace ObdaRia.Tests
@@ -50,6 +52,30 @@ namespace ObdaRia.Tests
 
             Assert.Equal('0', rsp.Parse("boot done", out string content, out _, out _));
             Assert.Equal("", content);
+        }
+
+        [Fact]
+        public void TimeIsTheWallClockOfTheSettingsZone()
+        {
+            string machineZone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var settings = new Settings();
+                settings.Load();
+                settings.TzId = "Asia/Tokyo";
+                settings.Save();
+
+                long tokyoWallClock = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 9 * 3600;
+                using JsonDocument json = JsonDocument.Parse(PcInfo.GetTimeOnlyJsonString());
+                Assert.InRange(json.RootElement.GetProperty("time").GetInt64(), tokyoWallClock - 5, tokyoWallClock + 5);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", machineZone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }
