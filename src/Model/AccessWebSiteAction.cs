@@ -100,7 +100,7 @@ namespace ObdaRia.Model
             if (isAddressValid())
             {
                 Trace.WriteLine("BROWSER ： " + Parameter);
-                var p = new Process
+                using var p = new Process
                 {
                     StartInfo = new ProcessStartInfo("explorer.exe", "http://" + Parameter)
                     {

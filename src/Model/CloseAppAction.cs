@@ -1,8 +1,8 @@
 /*
  * Models a close-program action whose parameter is a program path, with a button shown for picking
- * the file. Only the config script is built here: an "ACT 2" header with the path, then Windows, a
- * 100 ms wait, the typed path and Enter. A null or empty path makes the builder trace and return
- * false.
+ * the file. Only the config script is built here: an "ACT 6" header with the path, then Windows, a
+ * 100 ms wait, a typed taskkill command for the program's file name and Enter. A null or empty path
+ * makes the builder trace and return false.
  */
 using System.Diagnostics;
 
@@ -47,10 +47,12 @@ namespace ObdaRia.Model
             if (isAddressValid())
             {
                 ClearScript();
-                InsertConfigScriptLine("ACT 2" + " " + Parameter);
+                // "ACT 6" is the id KeyCfg reads back as a close action.
+                InsertConfigScriptLine("ACT 6" + " " + Parameter);
                 InsertConfigScriptLine("WINDOWS");
                 InsertConfigScriptLine("Delay 100");
-                InsertConfigScriptLine("STRING" + " " + Parameter);
+                // taskkill asks the program, found by its file name, to close.
+                InsertConfigScriptLine("STRING" + " " + "taskkill /IM " + Parameter.Substring(Parameter.LastIndexOf("\\") + 1));
                 InsertConfigScriptLine("ENTER");
 
                 PrintConfigScript();

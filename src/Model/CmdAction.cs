@@ -40,7 +40,7 @@ namespace ObdaRia.Model
                 Trace.WriteLine("Run ： " + Parameter);
                 // /K keeps the console open after the command finishes, so the output stays
                 // visible; no output is redirected.
-                var p = new Process
+                using var p = new Process
                 {
                     StartInfo = new ProcessStartInfo("cmd.exe", "/K "+Parameter)
                     {

@@ -1,7 +1,8 @@
 /*
  * Models a key action for media and system control keys picked from a combo. Run maps the browser
  * keywords to virtual key codes and presses them with InputSimulator. Keywords without a mapping
- * fall back to launching a process for power, calculator or browser. Both scripts carry Parameter
+ * fall back to launching a process for power or calculator, and to the browser key for browser.
+ * Both scripts carry Parameter
  * unchanged, the config one after an "ACT e" header.
  */
 using System;
@@ -111,8 +112,8 @@ namespace ObdaRia.Model
             else
             {
                 // Reached for CC_POWER, CC_CALCULATOR, CC_BROWSER and any unknown text; unknown
-                // text matches no branch and does nothing.
-                string kw = Parameter;
+                // text, or no selection at all, matches no branch and does nothing.
+                string kw = Parameter ?? "";
                 // shutdown /s /t 0 powers the PC off with no delay, and no console window is
                 // created.
                 if (kw.Equals("CC_POWER"))     //关机
@@ -133,7 +134,8 @@ namespace ObdaRia.Model
                 }
                 else if (kw.Equals("CC_BROWSER"))     //浏览器
                 {
-                    Process.Start("explorer");
+                    // The browser key of a keyboard: Windows opens the default web browser.
+                    new InputSimulator().Keyboard.KeyPress(VirtualKeyCode.BROWSER_HOME);
                 }
             }
         }

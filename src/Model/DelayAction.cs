@@ -1,7 +1,7 @@
 /*
- * Models a wait step given in milliseconds; any path acts only if Parameter parses as an int. Run
- * sleeps the calling thread for that long. ConstructConfigScript emits an "ACT 7" header and a
- * "Delay" line. ConstructDeviceScript emits a single "DELAY" line.
+ * Models a wait step given in milliseconds; any path acts only if Parameter parses as an int that
+ * is not negative. Run sleeps the calling thread for that long. ConstructConfigScript emits an
+ * "ACT 7" header and a "Delay" line. ConstructDeviceScript emits a single "DELAY" line.
  */
 using System.Diagnostics;
 using System.Threading;
@@ -36,12 +36,13 @@ namespace ObdaRia.Model
         /// </summary>
         public override void Run()
         {
-            if (int.TryParse(Parameter, out int delay))
+            // Negative values are refused, since Thread.Sleep waits forever for -1 and throws for
+            // any other.
+            if (int.TryParse(Parameter, out int delay) && delay >= 0)
             {
                 Trace.WriteLine("Run ： " + Parameter);
                 Trace.WriteLine("Delay = " + delay);
-                // Blocks the calling thread; Thread.Sleep waits forever for -1 and throws
-                // ArgumentOutOfRangeException for any other negative value.
+                // Blocks the calling thread.
                 Thread.Sleep(delay);
             }
             else
@@ -56,9 +57,9 @@ namespace ObdaRia.Model
         /// <returns>true 有效 false 无效</returns>
         public bool isDelayValid()
         {
-            // Accepts any int text, including zero and negatives, and allows surrounding spaces;
-            // "1.5" and "500ms" fail.
-            return int.TryParse(Parameter, out int delay);
+            // Accepts int text of zero or more and allows surrounding spaces; "-5", "1.5" and
+            // "500ms" fail.
+            return int.TryParse(Parameter, out int delay) && delay >= 0;
         }
         /// <summary>
         /// 为配置端构建动作脚本

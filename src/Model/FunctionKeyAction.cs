@@ -52,7 +52,8 @@ namespace ObdaRia.Model
             VirtualKeyCode vkc = (VirtualKeyCode)0;
 
             // Keypad names map onto Windows virtual keys: KP_ENTER and ENTER both become RETURN,
-            // while KP_MINUS, KP_DOT and KP_EQUAL use the OEM minus, period and plus keys.
+            // KP_MINUS and KP_DOT use the keypad's own subtract and decimal keys, and KP_EQUAL,
+            // which has none, the OEM plus key.
             if (stroke.Equals("NUMLOCK"))
             {
                 vkc = VirtualKeyCode.NUMLOCK;
@@ -67,7 +68,7 @@ namespace ObdaRia.Model
             }
             else if (stroke.Equals("KP_MINUS"))
             {
-                vkc = VirtualKeyCode.OEM_MINUS;
+                vkc = VirtualKeyCode.SUBTRACT;
             }
             else if (stroke.Equals("KP_PLUS"))
             {
@@ -119,7 +120,7 @@ namespace ObdaRia.Model
             }
             else if (stroke.Equals("KP_DOT"))
             {
-                vkc = VirtualKeyCode.OEM_PERIOD;
+                vkc = VirtualKeyCode.DECIMAL;
             }
             else if (stroke.Equals("KP_EQUAL"))
             {
@@ -233,6 +234,10 @@ namespace ObdaRia.Model
             else if (stroke.Equals("ENTER"))
             {
                 vkc = VirtualKeyCode.RETURN;
+            }
+            else if (stroke.Equals("ESC"))
+            {
+                vkc = VirtualKeyCode.ESCAPE;
             }
             else if (stroke.Equals("BACKSPACE"))
             {

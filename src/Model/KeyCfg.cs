@@ -571,7 +571,7 @@ namespace ObdaRia.Model
             {
                 string? devicePath = _device.GetDevicePath();
                 System.Diagnostics.Trace.WriteLine("[" + devicePath + "] ");
-                if (devicePath.Length > 0)
+                if (devicePath?.Length > 0)
                 {
                     string? savePath = devicePath + $"app_icons\\{ConstructIconName()}";
                     string iconFilePath = GetDeviceIconFilePath();

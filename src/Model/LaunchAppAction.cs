@@ -83,7 +83,7 @@ namespace ObdaRia.Model
             if (isAddressValid() == true)
             {
                 Trace.WriteLine("Run ： " + Parameter);
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                using System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = Parameter;
                 process.Start();
             }

@@ -94,9 +94,12 @@ namespace ObdaRia.Model
             {
                 int step = 1;
                 // The keyword is stripped and the rest parsed: "MOUSE_WHEEL 3" becomes " 3", is
-                // trimmed to "3" and gives step 3. With nothing after the keyword the string is
-                // empty and int.Parse throws FormatException.
-                step = int.Parse(Parameter.Replace("MOUSE_WHEEL", "").Trim());
+                // trimmed to "3" and gives step 3. With no number after the keyword, as the combo
+                // sets it, the step stays 1.
+                if (int.TryParse(Parameter.Replace("MOUSE_WHEEL", "").Trim(), out int count))
+                {
+                    step = count;
+                }
                 Trace.WriteLine("滚动鼠标滚轮，步数：" + step);
                 sim.Mouse.VerticalScroll(step);
             }

@@ -74,8 +74,8 @@ namespace ObdaRia.Model
 
         /// <summary>
         /// Splits on single spaces: "100 200 DRAG" gives x 100 and y 200 and sets DragModeOn. A
-        /// third token other than DRAG leaves the flag as it was. Four or more tokens return false,
-        /// and a non-numeric x or y makes Int32.Parse throw.
+        /// third token other than DRAG leaves the flag as it was. Four or more tokens, or a
+        /// non-numeric x or y, return false.
         /// </summary>
         private bool ParseParameter(out int x, out int y)
         {
@@ -87,15 +87,15 @@ namespace ObdaRia.Model
                 Trace.WriteLine("token len = " + tokens.Length);
                 if (tokens.Length == 2)
                 {
-                    x = Int32.Parse(tokens[0]);
-                    y = Int32.Parse(tokens[1]);
-                    return true;
+                    return Int32.TryParse(tokens[0], out x) && Int32.TryParse(tokens[1], out y);
                 }
                 else if (tokens.Length == 3)
                 {
                     Trace.WriteLine(tokens[0] + tokens[1] + tokens[2]);
-                    x = Int32.Parse(tokens[0]);
-                    y = Int32.Parse(tokens[1]);
+                    if (!Int32.TryParse(tokens[0], out x) || !Int32.TryParse(tokens[1], out y))
+                    {
+                        return false;
+                    }
                     if (tokens[2].Equals(DRAG_MODE_KEY_WORD))
                     {
                         DragModeOn = true;

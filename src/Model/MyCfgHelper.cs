@@ -85,11 +85,11 @@ namespace ObdaRia.Model
                             // "dev1". With no backslash, idx is -1 and the whole string is kept.
                             string dev_name = dev_id.Substring(idx + 1);
 
-                            // Replace changes every occurrence of "configs" in the full path. For
-                            // example "...\configs\dev1\profile_0_key_0.txt" becomes
+                            // Only the configs folder under RootDir is swapped. For example
+                            // "...\configs\dev1\profile_0_key_0.txt" becomes
                             // "...\app_icons\dev1\profile_0_key_0.png". The icon file is not
                             // checked for existence here.
-                            string icon_cfg = cfg.Replace(CFG_DIR, ICON_DIR);
+                            string icon_cfg = RootDir + "\\" + ICON_DIR + cfg.Substring(GetCfgPath().Length);
                             icon_cfg = icon_cfg.Replace(".txt", ".png");
                             Cfg new_cfg = new Cfg(dev_name, cfg, icon_cfg);
                             AllDevicesKeyCfgFiles.Add(new_cfg);
@@ -174,8 +174,7 @@ namespace ObdaRia.Model
         }
 
         /// <summary>
-        /// Returns -1 only for an out-of-range index. Every other outcome returns 0, including copy
-        /// failures, which are only traced.
+        /// Returns -1 for an out-of-range index or a failed copy, which is traced, and 0 otherwise.
         /// </summary>
         public int CopyTo(string dst_dev_id, int dst_profile_id, int dst_key_id, int src_cfg_idx)
         {
@@ -186,9 +185,9 @@ namespace ObdaRia.Model
                 return -1;
             }
 
-            // The destination path is built from the source path by replacing every occurrence of
-            // the source DevId with dst_dev_id and then swapping in the generated file name. The
-            // target directory must already exist, or File.Copy throws into the catch.
+            // The destination path is the dst_dev_id folder under configs or app_icons with the
+            // generated file name. The target directory must already exist, or File.Copy throws
+            // into the catch.
             Cfg src_cfg = AllDevicesKeyCfgFiles[src_cfg_idx];
 
             //1.设备ID不同，复制目标设备ID图标文件夹和配置文件夹下的文件
@@ -196,7 +195,7 @@ namespace ObdaRia.Model
             {
                 System.Diagnostics.Trace.WriteLine(src_cfg.DevId);
                 //拷贝配置文件
-                string dst_cfg_path = src_cfg.FileName.Replace(src_cfg.DevId, dst_dev_id);
+                string dst_cfg_path = GetCfgPath() + "\\" + dst_dev_id + "\\";
 
                 //去掉[.....configs\profile_0_key_0.cfg] 的文件名部分，并替换为目标的
                 dst_cfg_path = RemoveLastToken(dst_cfg_path) + GenerateCfgFileName(dst_profile_id, dst_key_id);
@@ -214,7 +213,7 @@ namespace ObdaRia.Model
                 File.Copy(src_cfg.FileName, dst_cfg_path);
 
                 //拷贝图标文件
-                string dst_icon_path = src_cfg.IconFileName.Replace(src_cfg.DevId, dst_dev_id);
+                string dst_icon_path = RootDir + "\\" + ICON_DIR + "\\" + dst_dev_id + "\\";
                 dst_icon_path = RemoveLastToken(dst_icon_path) + GenerateIconFileName(dst_profile_id, dst_key_id);
 
                 System.Diagnostics.Trace.WriteLine(src_cfg.IconFileName + "->" + dst_icon_path);
@@ -232,6 +231,7 @@ namespace ObdaRia.Model
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.ToString());
+                return -1;
             }
 
             return 0;
@@ -263,18 +263,12 @@ namespace ObdaRia.Model
 
                     string dst_cfg_path = export_dir + "\\" + valid_title + ".txt";
 
-                    // A copy already present in the export directory is reused rather than
-                    // refreshed.
-                    if (!File.Exists(dst_cfg_path))
-                    {
-                        File.Copy(cfg.FileName, dst_cfg_path);
-                    }
+                    // A copy left in the export directory by an earlier export is replaced, so
+                    // the zip holds this config's current files.
+                    File.Copy(cfg.FileName, dst_cfg_path, true);
 
                     string dst_icon_path = export_dir + "\\" + valid_title + ".png";
-                    if (!File.Exists(dst_icon_path))
-                    {
-                        File.Copy(cfg.IconFileName, dst_icon_path);
-                    }
+                    File.Copy(cfg.IconFileName, dst_icon_path, true);
 
                     string[] zip_files = new string[] { dst_cfg_path, dst_icon_path };
                     // Produces export\<title>.zip; File.Create in ZipMultiFiles replaces any zip
@@ -287,7 +281,7 @@ namespace ObdaRia.Model
                 catch (Exception ex)
                 {
                     // Only the exported .txt copy is deleted afterwards; the .png copy stays in
-                    // the export directory.
+                    // the export directory until the next export replaces it.
                     System.Diagnostics.Trace.WriteLine("MyCfgHelper.Export failed (permissions or disk): " + ex);
                 }
             }

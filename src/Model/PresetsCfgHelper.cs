@@ -32,8 +32,8 @@ namespace ObdaRia.Model
         public List<Cfg> GetCfgs() { return PresetCfgFiles; }
 
         /// <summary>
-        /// Returns -1 for an out-of-range index and 0 otherwise; copy failures are only traced. A
-        /// preset without an icon leaves the key without one.
+        /// Returns -1 for an out-of-range index or a failed copy, which is traced, and 0 otherwise.
+        /// A preset without an icon leaves the key without one.
         /// </summary>
         public int CopyTo(string dst_dev_id, int dst_profile_id, int dst_key_id, int src_cfg_idx)
         {
@@ -61,6 +61,7 @@ namespace ObdaRia.Model
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.ToString());
+                return -1;
             }
             return 0;
         }

@@ -232,11 +232,11 @@ namespace ObdaRia.Model
 			}
 			else if (stroke.Equals("KP_MINUS"))
 			{
-				vk = VirtualKeyCode.OEM_MINUS;
+				vk = VirtualKeyCode.SUBTRACT;
 			}
 			else if (stroke.Equals("KP_PLUS"))
 			{
-				vk = VirtualKeyCode.OEM_PLUS;
+				vk = VirtualKeyCode.ADD;
 			}
 			else if (stroke.Equals("KP_ENTER"))
 			{
@@ -284,11 +284,11 @@ namespace ObdaRia.Model
 			}
 			else if (stroke.Equals("KP_DOT"))
 			{
-				vk = VirtualKeyCode.OEM_PERIOD;
+				vk = VirtualKeyCode.DECIMAL;
 			}
 			else if (stroke.Equals("KP_EQUAL"))
 			{
-				vk = VirtualKeyCode.OEM_MINUS;// It has no KP_EQUAL
+				vk = VirtualKeyCode.OEM_PLUS;// It has no KP_EQUAL
 			}
 			else if (stroke.Equals("F1"))
 			{
@@ -349,6 +349,10 @@ namespace ObdaRia.Model
 			else if (stroke.Equals("ENTER"))
 			{
 				vk = VirtualKeyCode.RETURN;
+			}
+			else if (stroke.Equals("ESC"))
+			{
+				vk = VirtualKeyCode.ESCAPE;
 			}
 			else if (stroke.Equals("BACKSPACE"))
 			{
@@ -417,13 +421,15 @@ namespace ObdaRia.Model
 		{
 			bool found = false;
 			// A single character is looked up for the current layout and only the low byte is
-			// kept, so "a" and "A" give the same key and the shift bit is dropped. Names of two or
-			// more characters go to the table above.
+			// kept, so "a" and "A" give the same key and the shift bit is dropped; a character the
+			// layout lacks gives -1 and no key. Names of two or more characters go to the table
+			// above.
 			if (stroke.Length == 1)
 			{
 				char c = stroke[0];
-				kc = (VirtualKeyCode)(VkKeyScan(c) & 0xff);
-				found = true;
+				short scan = VkKeyScan(c);
+				kc = (VirtualKeyCode)(scan & 0xff);
+				found = scan != -1;
 			}
 			else
 			{
@@ -541,8 +547,8 @@ namespace ObdaRia.Model
 
 		/// <summary>
 		/// Names other than the four modifier words leave the flags untouched, which lets
-		/// ParseParameter pass every token here, the key included. Flags are only ever set in this
-		/// class, never cleared. Each call rewrites Parameter through SynParameter.
+		/// ParseParameter pass every token here, the key included. Flags are cleared only by
+		/// ParseParameter. Each call rewrites Parameter through SynParameter.
 		/// </summary>
 		public void AddModifier(string modifier)
 		{
@@ -587,15 +593,20 @@ namespace ObdaRia.Model
 		}
 
 		/// <summary>
-		/// Reverses SynParameter. Every token goes to AddModifier, and the key is taken as the
-		/// token right after the modifiers: "CONTROL SHIFT F5" sets two flags, so tokens[2] is
-		/// "F5". The position comes from the count of all set flags, including flags set before
-		/// this call. So it lands on the key only when each modifier appears once and before the
-		/// key.
+		/// Reverses SynParameter. The flags are cleared, every token goes to AddModifier, and the
+		/// key is taken as the token right after the modifiers: "CONTROL SHIFT F5" sets two flags,
+		/// so tokens[2] is "F5". So it lands on the key only when each modifier appears once and
+		/// before the key.
 		/// </summary>
 		public void ParseParameter()
 		{
 			Trace.WriteLine("ParseParameter : " + this.Parameter);
+			// Flags from an earlier parameter would shift the key's position and add modifiers
+			// the text no longer has.
+			_has_modifier_ctrl = false;
+			_has_modifier_alt = false;
+			_has_modifier_shift = false;
+			_has_modifier_windows_or_command = false;
 			string[] tokens = this.Parameter.Split(" ");
 			int valid_token_plus_one = 0;
 			foreach (string token in tokens)

@@ -1,6 +1,6 @@
 /*
  * The rules the saved key files rest on: each action's SetParameter, ConstructConfigScript and
- * ConstructDeviceScript.
+ * ConstructDeviceScript, and Run on a value it refuses.
  */
 using ObdaRia.Model;
 using Xunit;
@@ -42,6 +42,11 @@ namespace ObdaRia.Tests
             shortcut.AddModifier("SHIFT");
             shortcut.AddKeyStroke("F5");
             Assert.Equal("CONTROL SHIFT ALT F5", shortcut.Parameter);
+
+            // Typed over with other modifiers, the text is parsed afresh.
+            shortcut.SetParameter("WINDOWS D");
+            shortcut.ParseParameter();
+            Assert.Equal("WINDOWS D", shortcut.Parameter);
         }
 
         [Fact]
@@ -71,6 +76,21 @@ namespace ObdaRia.Tests
             var notNumber = new DelayAction("delay");
             notNumber.SetParameter("soon");
             Assert.False(notNumber.ConstructConfigScript());
+
+            var negative = new DelayAction("delay");
+            negative.SetParameter("-5");
+            Assert.False(negative.ConstructConfigScript());
+            negative.Run();
+        }
+
+        [Fact]
+        public void CloseAppClosesTheProgramAndReadsBackAsClose()
+        {
+            var close = new CloseAppAction("close");
+            close.SetParameter("C:\\Tools\\x.exe");
+            Assert.True(close.ConstructConfigScript());
+            Assert.Equal("ACT 6 C:\\Tools\\x.exe\nWINDOWS\nDelay 100\nSTRING taskkill /IM x.exe\nENTER\n", close.ConfigScript);
+            Assert.IsType<CloseAppAction>(KeyCfg.CreateActionAccordingly(close.ConfigScript[4]));
         }
 
         [Fact]
@@ -83,6 +103,9 @@ namespace ObdaRia.Tests
             var cmd = new CmdAction("cmd");
             cmd.SetParameter("");
             Assert.False(cmd.ConstructConfigScript());
+
+            // A control action with nothing picked does nothing when run.
+            new ControlAction("control").Run();
         }
     }
 }
