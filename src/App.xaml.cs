@@ -26,8 +26,8 @@ namespace ObdaRia
         // Run-once mutex control.
         public static Mutex _mutex;
 
-        // Named pipe service instance
-        private NamedPipeJsonService _namedPipeService;
+        // Named pipe service instance, shared with the settings window
+        internal static NamedPipeJsonService _namedPipeService;
 
         // Static constructor hooks Window creation events for global theming.
         static App()

@@ -3,8 +3,8 @@
  * and copies it onto the key given to the constructor. The constructor fills the saved list and
  * builds one tab per preset subfolder. Every preset tab's ListView shares one selection handler,
  * and a map from each ListView to its helper tells the dialog which category the chosen index
- * belongs to. A selection in either area resets the other area's index to -1, so Import_Click sees
- * at most one valid source.
+ * belongs to. A selection in any list clears the other lists' highlight and resets the other
+ * area's index to -1, so Import_Click sees at most one valid source, the one shown selected.
  */
 using System;
 using System.CodeDom.Compiler;
@@ -178,6 +178,14 @@ public partial class ImportKeyCfgWindow : Window
         // SelectedIndex is the display position (possibly filtered); we need
         // the original index into MyCfgHelper.
         var item = ui_key_cfg_list.SelectedItem as CfgItem;
+        if (item != null)
+        {
+            // The handlers these clears raise run before this choice is recorded below.
+            foreach (ListView presetList in _listViewHelperMap.Keys)
+            {
+                presetList.SelectedIndex = -1;
+            }
+        }
         // When the selection is cleared (for example after the list is rebuilt), SelectedItem is
         // null and SelectedIndex is -1, so the stored index also becomes -1.
         SelectedCfgIdx = item != null ? item.Idx : ui_key_cfg_list.SelectedIndex;
@@ -191,6 +199,18 @@ public partial class ImportKeyCfgWindow : Window
         if (sender is ListView listView)
         {
             var item = listView.SelectedItem as CfgItem;
+            if (item != null)
+            {
+                // The handlers these clears raise run before this choice is recorded below.
+                ui_key_cfg_list.SelectedIndex = -1;
+                foreach (ListView presetList in _listViewHelperMap.Keys)
+                {
+                    if (presetList != listView)
+                    {
+                        presetList.SelectedIndex = -1;
+                    }
+                }
+            }
             // The same rule as the saved list applies: Idx is the position in the category's own
             // list, not the display position.
             SelectedPresetsCfgIdx = item != null ? item.Idx : listView.SelectedIndex;
@@ -254,9 +274,11 @@ public partial class ImportKeyCfgWindow : Window
         }
 
         // The tabs and the map are cleared together so that no list view left over from a previous
-        // scan still resolves to a helper.
+        // scan still resolves to a helper, and a preset chosen in them is no longer imported.
         ui_presets_tabcontrol.Items.Clear();
         _listViewHelperMap.Clear();
+        SelectedPresetsCfgIdx = -1;
+        Pcm = null;
         officeHelper = null;
         photoshopHelper = null;
         davinciHelper = null;

@@ -194,9 +194,13 @@ namespace ObdaRia.ModelView
 
         public void DeleteFromDevice(ObdaRia.Comunication.Device dev)
         {
-            // dev is read with ?., so a null device does not throw at this line; any file error
-            // below is only traced.
+            // dev is read with ?., so a null device does not throw at this line. Without a device
+            // path nothing is deleted; any file error below is only traced.
             string volName = dev?.GetDevicePath();
+            if (string.IsNullOrEmpty(volName))
+            {
+                return;
+            }
             string devicePath = volName + "app_icons\\" + GetFileName();
             System.Diagnostics.Trace.WriteLine("devicePath = " + devicePath);
 

@@ -27,9 +27,14 @@ namespace ObdaRia.ModelView
         public Settings _settings = new();
         /// <summary>
         /// Null while the service is not running; start creates it only when it is null, and stop
-        /// sets it back to null.
+        /// sets it back to null. It is the one service of the program, which App starts at
+        /// startup, so every settings window starts and stops that same instance.
         /// </summary>
-        private NamedPipeJsonService? _namedPipeService;
+        private static NamedPipeJsonService? _namedPipeService
+        {
+            get { return App._namedPipeService; }
+            set { App._namedPipeService = value; }
+        }
 
         public SettingsWindow()
         {
@@ -80,7 +85,7 @@ namespace ObdaRia.ModelView
 
         private void Auto_Start_Checked(object sender, RoutedEventArgs e)
         {
-            var startupKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+            using var startupKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             var pathToExe = Environment.ProcessPath;
 
             Trace.WriteLine("Auto_Start_Checked path=" + pathToExe);
@@ -94,7 +99,7 @@ namespace ObdaRia.ModelView
         {
             try
             {
-                var startupKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                using var startupKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 // Passing false makes a missing value a no-op instead of an exception; any other
                 // registry error is only logged.
                 startupKey?.DeleteValue("NexMacro Config", false);
@@ -159,14 +164,15 @@ namespace ObdaRia.ModelView
             {
                 if (_namedPipeService != null)
                 {
-                    _namedPipeService.MessageReceived -= NamedPipe_MessageReceived;
+                    // Cleared before the await, so a start while this stop is pending builds a
+                    // fresh instance instead of keeping the one being stopped.
+                    NamedPipeJsonService service = _namedPipeService;
+                    _namedPipeService = null;
+                    service.MessageReceived -= NamedPipe_MessageReceived;
                     // Callers do not wait: control returns to them at this await, so
                     // Save_Button_Click can close the window before the stop completes.
-                    await _namedPipeService.StopAsync();
-                    _namedPipeService.Dispose();
-                    // Cleared so the next start builds a fresh instance instead of reusing a
-                    // disposed one.
-                    _namedPipeService = null;
+                    await service.StopAsync();
+                    service.Dispose();
                     Trace.WriteLine("Named pipe service stopped");
                 }
             }

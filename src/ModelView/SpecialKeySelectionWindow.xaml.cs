@@ -19,7 +19,7 @@ namespace ObdaRia.ModelView
     {
         /// <summary>
         /// One list entry: Display is what the combo shows through DisplayMemberPath, while HidCode
-        /// and ScriptKeyword are what the caller receives.
+        /// (the key's USB HID keyboard usage) and ScriptKeyword are what the caller receives.
         /// </summary>
         public class ComboData
         {
@@ -50,26 +50,26 @@ namespace ObdaRia.ModelView
             // lists by index 0.
             return new List<ComboData>() {
                 new ComboData() { HidCode = 0, Display = "", ScriptKeyword = "" },
-                new ComboData() { HidCode = 0xE0, Display = Resource.SKNumLock, ScriptKeyword = "NUMLOCK" },
-                new ComboData() { HidCode = 0xE1, Display = "/", ScriptKeyword = "KP_SLASH" },
-                new ComboData() { HidCode = 0xE2, Display = "*", ScriptKeyword = "KP_ASTERISK" },
-                new ComboData() { HidCode = 0xE3, Display = "-", ScriptKeyword = "KP_MINUS" },
-                new ComboData() { HidCode = 0xE3, Display = "+", ScriptKeyword = "KP_PLUS" },
-                new ComboData() { HidCode = 0, Display = Resource.SKKpEnter, ScriptKeyword = "KP_ENTER" },
+                new ComboData() { HidCode = 0x53, Display = Resource.SKNumLock, ScriptKeyword = "NUMLOCK" },
+                new ComboData() { HidCode = 0x54, Display = "/", ScriptKeyword = "KP_SLASH" },
+                new ComboData() { HidCode = 0x55, Display = "*", ScriptKeyword = "KP_ASTERISK" },
+                new ComboData() { HidCode = 0x56, Display = "-", ScriptKeyword = "KP_MINUS" },
+                new ComboData() { HidCode = 0x57, Display = "+", ScriptKeyword = "KP_PLUS" },
+                new ComboData() { HidCode = 0x58, Display = Resource.SKKpEnter, ScriptKeyword = "KP_ENTER" },
 
-                new ComboData() { HidCode = 0xE0, Display = "1", ScriptKeyword = "KP_1" },
-                new ComboData() { HidCode = 0xE1, Display = "2", ScriptKeyword = "KP_2" },
-                new ComboData() { HidCode = 0xE2, Display = "3", ScriptKeyword = "KP_3" },
-                new ComboData() { HidCode = 0xE3, Display = "4", ScriptKeyword = "KP_4" },
-                new ComboData() { HidCode = 0xE3, Display = "5", ScriptKeyword = "KP_5" },
-                new ComboData() { HidCode = 0, Display = "6", ScriptKeyword = "KP_6" },
+                new ComboData() { HidCode = 0x59, Display = "1", ScriptKeyword = "KP_1" },
+                new ComboData() { HidCode = 0x5A, Display = "2", ScriptKeyword = "KP_2" },
+                new ComboData() { HidCode = 0x5B, Display = "3", ScriptKeyword = "KP_3" },
+                new ComboData() { HidCode = 0x5C, Display = "4", ScriptKeyword = "KP_4" },
+                new ComboData() { HidCode = 0x5D, Display = "5", ScriptKeyword = "KP_5" },
+                new ComboData() { HidCode = 0x5E, Display = "6", ScriptKeyword = "KP_6" },
 
-                new ComboData() { HidCode = 0xE0, Display = "7", ScriptKeyword = "KP_7" },
-                new ComboData() { HidCode = 0xE1, Display = "8", ScriptKeyword = "KP_8" },
-                new ComboData() { HidCode = 0xE2, Display = "9", ScriptKeyword = "KP_9" },
-                new ComboData() { HidCode = 0xE3, Display = "0", ScriptKeyword = "KP_0" },
-                new ComboData() { HidCode = 0xE3, Display = ".", ScriptKeyword = "KP_DOT" },
-                new ComboData() { HidCode = 0, Display = "=", ScriptKeyword = "KP_EQUAL" },
+                new ComboData() { HidCode = 0x5F, Display = "7", ScriptKeyword = "KP_7" },
+                new ComboData() { HidCode = 0x60, Display = "8", ScriptKeyword = "KP_8" },
+                new ComboData() { HidCode = 0x61, Display = "9", ScriptKeyword = "KP_9" },
+                new ComboData() { HidCode = 0x62, Display = "0", ScriptKeyword = "KP_0" },
+                new ComboData() { HidCode = 0x63, Display = ".", ScriptKeyword = "KP_DOT" },
+                new ComboData() { HidCode = 0x67, Display = "=", ScriptKeyword = "KP_EQUAL" },
             };
         }
 
@@ -114,17 +114,17 @@ namespace ObdaRia.ModelView
         {
             return new List<ComboData>() {
                 new ComboData() { HidCode = 0, Display = "", ScriptKeyword = "" },
-                new ComboData() { HidCode = 0x3A, Display = "Tab", ScriptKeyword = "TAB" },
-                new ComboData() { HidCode = 0x3B, Display = Resource.SKSpace, ScriptKeyword = "SPACE" },
-                new ComboData() { HidCode = 0x3C, Display = "Esc", ScriptKeyword = "ESC" },
-                new ComboData() { HidCode = 0x3D, Display = Resource.SKEnter, ScriptKeyword = "ENTER" },
-                new ComboData() { HidCode = 0x3E, Display = "Backspace", ScriptKeyword = "BACKSPACE" },
-                new ComboData() { HidCode = 0x40, Display = "End", ScriptKeyword = "END" },
-                new ComboData() { HidCode = 0x41, Display = Resource.SKPageUp, ScriptKeyword = "PAGEUP" },
-                new ComboData() { HidCode = 0x42, Display = Resource.SKPageDown, ScriptKeyword = "PAGEDOWN" },
-                new ComboData() { HidCode = 0x44, Display = Resource.SKDelete, ScriptKeyword = "DELETE" },
-                new ComboData() { HidCode = 0x41, Display = Resource.SKInsert, ScriptKeyword = "INSERT" },
-                new ComboData() { HidCode = 0x42, Display = "Print Screen", ScriptKeyword = "PRINTSCREEN" },
+                new ComboData() { HidCode = 0x2B, Display = "Tab", ScriptKeyword = "TAB" },
+                new ComboData() { HidCode = 0x2C, Display = Resource.SKSpace, ScriptKeyword = "SPACE" },
+                new ComboData() { HidCode = 0x29, Display = "Esc", ScriptKeyword = "ESC" },
+                new ComboData() { HidCode = 0x28, Display = Resource.SKEnter, ScriptKeyword = "ENTER" },
+                new ComboData() { HidCode = 0x2A, Display = "Backspace", ScriptKeyword = "BACKSPACE" },
+                new ComboData() { HidCode = 0x4D, Display = "End", ScriptKeyword = "END" },
+                new ComboData() { HidCode = 0x4B, Display = Resource.SKPageUp, ScriptKeyword = "PAGEUP" },
+                new ComboData() { HidCode = 0x4E, Display = Resource.SKPageDown, ScriptKeyword = "PAGEDOWN" },
+                new ComboData() { HidCode = 0x4C, Display = Resource.SKDelete, ScriptKeyword = "DELETE" },
+                new ComboData() { HidCode = 0x49, Display = Resource.SKInsert, ScriptKeyword = "INSERT" },
+                new ComboData() { HidCode = 0x46, Display = "Print Screen", ScriptKeyword = "PRINTSCREEN" },
                 new ComboData() { HidCode = 0x4A, Display = "Home", ScriptKeyword = "HOME" },
 
                 new ComboData() { HidCode = 0x52, Display = Resource.ArrowKeyUp, ScriptKeyword = "UP" },

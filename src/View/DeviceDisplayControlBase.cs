@@ -247,8 +247,8 @@ namespace ObdaRia.View
         internal const string KeySwapDragFormat = "KeySwapSlotId";
 
         /// <summary>
-        /// One flag is shared by every wired key button. It is set on press and cleared once a drag
-        /// starts or a drop lands, so a move without a fresh press never starts a drag.
+        /// One flag is shared by every wired key button. It is set on press and cleared on release or
+        /// once a drag starts or a drop lands, so a move without a fresh press never starts a drag.
         /// </summary>
         private bool _keyDragActive;
         private Point _keyDragStart;
@@ -269,6 +269,8 @@ namespace ObdaRia.View
             btn.AllowDrop = true;
             btn.PreviewMouseLeftButtonDown += KeyButton_PreviewMouseLeftButtonDown;
             btn.PreviewMouseMove += KeyButton_PreviewMouseMove;
+            // A press that ends as a plain click leaves no drag pending for a later press elsewhere.
+            btn.PreviewMouseLeftButtonUp += (s, e) => _keyDragActive = false;
             btn.DragOver += KeyButton_DragOver;
             btn.Drop += KeyButton_Drop;
         }

@@ -228,8 +228,8 @@ namespace ObdaRia.View
 
         public override void UpdateIconInternal()
         {
-            // Initialized is the WPF flag set once the element has been initialized; icons load
-            // only after that, with data present and a device with a non-empty Id.
+            // Initialized is the flag the host sets once the display is set up; icons load only
+            // after that, with data present and a device with a non-empty Id.
             if (!Initialized || LocalData == null) return;
             var dev = GetActiveDevice?.Invoke();
             if (dev != null)

@@ -213,9 +213,8 @@ namespace ObdaRia.View
             if (LocalData == null)
                 return;
 
-            // Only key ids 1 to 12 get the new icon here, so while a knob action (13 to 18) is
-            // selected its image stays unchanged.
-            if (LocalData.key_id >= 1 && LocalData.key_id <= 12)
+            // Key ids 1 to 12 and the knob actions 13 to 18 each have an image.
+            if (LocalData.key_id >= 1 && LocalData.key_id <= 18)
             {
                 int keyId = LocalData.key_id;
                 var imageName = $"key_icon_{keyId}";
@@ -323,12 +322,12 @@ namespace ObdaRia.View
         }
 
         /// <summary>
-        /// Only images 1 to 12 are cleared, so ids 13 to 18 leave the knob icons in place.
+        /// Clears the image of a key (1 to 12) or of a knob action (13 to 18).
         /// </summary>
         public override void ClearKeyIcon(int keyId)
         {
-            // For the 12 main keys, keyId is 1-12
-            if (keyId >= 1 && keyId <= 12)
+            // For the 12 main keys, keyId is 1-12, and for the knob actions 13-18
+            if (keyId >= 1 && keyId <= 18)
             {
                 var imageName = $"key_icon_{keyId}";
                 if (FindName(imageName) is Image img)

@@ -57,8 +57,8 @@ namespace ObdaRia.View
         private Dictionary<int, Button> profileButtons = new Dictionary<int, Button>();
 
         /// <summary>
-        /// Set on left button down and cleared once a drag starts or a drop lands, so one press
-        /// starts at most one drag.
+        /// Set on left button down and cleared on release or once a drag starts or a drop lands, so
+        /// one press starts at most one drag.
         /// </summary>
         private bool _profileDragActive;
         private Point _profileDragStart;
@@ -195,6 +195,8 @@ namespace ObdaRia.View
             button.MouseRightButtonDown += OnProfileButtonRightClick;
             button.PreviewMouseLeftButtonDown += ProfileButton_PreviewMouseLeftButtonDown;
             button.PreviewMouseMove += ProfileButton_PreviewMouseMove;
+            // A press that ends as a plain click leaves no drag pending for a later press elsewhere.
+            button.PreviewMouseLeftButtonUp += (s, e) => _profileDragActive = false;
             button.AllowDrop = true;
             button.DragOver += ProfileButton_DragOver;
             button.Drop += ProfileButton_Drop;
