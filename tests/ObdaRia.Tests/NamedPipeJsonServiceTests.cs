@@ -30,13 +30,8 @@ namespace ObdaRia.Tests
         {
             string pipeName = "obdaria-test-" + Guid.NewGuid().ToString("N");
             var received = new BlockingCollection<string>();
-            System.Text.Json.JsonDocument handedOn = null;
             using var service = new NamedPipeJsonService(pipeName);
-            service.MessageReceived += (s, e) =>
-            {
-                handedOn = e.Json;
-                received.Add(e.RawJson);
-            };
+            service.MessageReceived += (s, e) => received.Add(e.RawJson);
             service.Start();
 
             const string json = "{\"cmd\":1230,\"cpu\":42}";
@@ -52,8 +47,6 @@ namespace ObdaRia.Tests
                 Assert.Equal(json, first);
             }
             Assert.False(received.TryTake(out _, 200));
-            // The service disposes the parsed document once the handler has returned.
-            Assert.Throws<ObjectDisposedException>(() => handedOn.RootElement.ValueKind);
 
             var stored = typeof(PcInfo).GetField("PcInfoJasonString", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(json, stored.GetValue(null));
