@@ -2,8 +2,7 @@
  * Models a key action for media and system control keys picked from a combo. Run maps the browser
  * keywords to virtual key codes and presses them with InputSimulator. Keywords without a mapping
  * fall back to launching a process for power or calculator, and to the browser key for browser.
- * Both scripts carry Parameter
- * unchanged, the config one after an "ACT e" header.
+ * Both scripts carry Parameter unchanged, the config one after an "ACT e" header.
  */
 using System;
 using System.Collections.Generic;

@@ -595,8 +595,8 @@ namespace ObdaRia.Model
 		/// <summary>
 		/// Reverses SynParameter. The flags are cleared, every token goes to AddModifier, and the
 		/// key is taken as the token right after the modifiers: "CONTROL SHIFT F5" sets two flags,
-		/// so tokens[2] is "F5". So it lands on the key only when each modifier appears once and
-		/// before the key.
+		/// so tokens[2] is "F5". The position comes from the count of set flags, so it lands on the
+		/// key only when each modifier appears once and before the key.
 		/// </summary>
 		public void ParseParameter()
 		{
