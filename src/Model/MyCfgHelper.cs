@@ -159,20 +159,6 @@ namespace ObdaRia.Model
             return "profile_" + profile_id.ToString() + "_key_" + key_id.ToString() + ".png";
         }
 
-        private string RemoveLastToken(string path)
-        {
-            // Keeps the trailing backslash so a file name can be appended directly: "C:\a\b.txt"
-            // gives "C:\a\". A path with no backslash, or with one only at index 0, is returned
-            // unchanged.
-            int idx = path.LastIndexOf('\\');
-            if (idx > 0)
-            {
-                return path.Substring(0, idx + 1);
-            }
-
-            return path;
-        }
-
         /// <summary>
         /// Returns -1 for an out-of-range index or a failed copy, which is traced, and 0 otherwise.
         /// </summary>
@@ -195,10 +181,7 @@ namespace ObdaRia.Model
             {
                 System.Diagnostics.Trace.WriteLine(src_cfg.DevId);
                 //拷贝配置文件
-                string dst_cfg_path = GetCfgPath() + "\\" + dst_dev_id + "\\";
-
-                //去掉[.....configs\profile_0_key_0.cfg] 的文件名部分，并替换为目标的
-                dst_cfg_path = RemoveLastToken(dst_cfg_path) + GenerateCfgFileName(dst_profile_id, dst_key_id);
+                string dst_cfg_path = GetCfgPath() + "\\" + dst_dev_id + "\\" + GenerateCfgFileName(dst_profile_id, dst_key_id);
 
                 System.Diagnostics.Trace.WriteLine(src_cfg.FileName + "->" + dst_cfg_path);
 
@@ -213,8 +196,7 @@ namespace ObdaRia.Model
                 File.Copy(src_cfg.FileName, dst_cfg_path);
 
                 //拷贝图标文件
-                string dst_icon_path = RootDir + "\\" + ICON_DIR + "\\" + dst_dev_id + "\\";
-                dst_icon_path = RemoveLastToken(dst_icon_path) + GenerateIconFileName(dst_profile_id, dst_key_id);
+                string dst_icon_path = RootDir + "\\" + ICON_DIR + "\\" + dst_dev_id + "\\" + GenerateIconFileName(dst_profile_id, dst_key_id);
 
                 System.Diagnostics.Trace.WriteLine(src_cfg.IconFileName + "->" + dst_icon_path);
 
