@@ -87,7 +87,7 @@ namespace ObdaRia.Communication
         /// </summary>
         public byte[] ConstructCmd(char cmd, int profile_id, int key_id, byte[] bytes)
         {
-            string firstPart = "ebf0" + cmd + profile_id.ToString() + "." + key_id.ToString() + ":";
+            string firstPart = magic_header_cmd + "0" + cmd + profile_id.ToString() + "." + key_id.ToString() + ":";
             byte[] firstPartByte = Encoding.ASCII.GetBytes(firstPart);
             byte[] target_array = new byte[firstPartByte.Length + bytes.Length];
 

@@ -121,11 +121,11 @@ namespace ObdaRia.Communication
         }
 
         /// <summary>
-        /// Returns true when the port is already open or opens now; hintOrNot decides whether a
+        /// Returns true when the port is already open or opens now; showHint decides whether a
         /// failure shows a message box. Only the closed-to-open change calls
         /// SetSerialConnectionStatus(true), so an already open port does not restart the handshake.
         /// </summary>
-        bool OpenSerialPort(bool hintOrNot)
+        bool OpenSerialPort(bool showHint)
         {
             if (_port == null)
             {
@@ -140,7 +140,7 @@ namespace ObdaRia.Communication
                 }
                 catch
                 {
-                    if (hintOrNot)
+                    if (showHint)
                     {
                         MessageBox.Show(Resource.SerialPortFail + _port.PortName + Resource.SerialPortFailHint);
                     }
@@ -222,10 +222,9 @@ namespace ObdaRia.Communication
                         // ReadLine blocks until a newline arrives; with the port's default timeout
                         // it can wait indefinitely.
                         string rxline = _port.ReadLine(); // Read answer by different thread.
-                        int rxLen = rxline.Length;
-                        Trace.WriteLine("DEV >> " + rxline + " len=" + rxLen);
+                        Trace.WriteLine("DEV >> " + rxline + " len=" + rxline.Length);
                         RspFromDevice rspFromDevice = new();
-                        char type = rspFromDevice.Parse(rxline.Substring(0, rxLen), out string content, out int index, out int value);
+                        char type = rspFromDevice.Parse(rxline, out string content, out int index, out int value);
                         switch (type)
                         {
                             case 'v':

@@ -95,7 +95,7 @@ namespace ObdaRia.Comunication
         /// </summary>
         public const int MAX_KEY_CONTROLS = 18;
 
-        // Rotate modes المواضع المسموح بها لتدوير الشاشة
+        // Rotate modes: the screen rotations the device accepts.
         public const char rotate_0 = '0';
         /// <summary>
         /// Rotate codes are sent to the device as one-character strings by SetRotate.
@@ -353,7 +353,7 @@ namespace ObdaRia.Comunication
         /// </summary>
         public long GetAvailableSpace()
         {
-            var drives = DriveInfo.GetDrives().AsEnumerable();
+            var drives = DriveInfo.GetDrives();
             foreach (DriveInfo driver in drives)
             {
                 if(driver.IsReady == true && driver.DriveType == DriveType.Removable)
@@ -375,8 +375,7 @@ namespace ObdaRia.Comunication
             // With a volume name such as "E:\", this looks for a file named after the device id
             // inside that volume's configs folder.
             var path = volName + "configs\\" + Id;
-            var info = path;
-            Trace.WriteLine(info + (File.Exists(info) ? " Found": " Not Found"));
+            Trace.WriteLine(path + (File.Exists(path) ? " Found": " Not Found"));
             return File.Exists(path);
         }
 

@@ -171,18 +171,18 @@ namespace ObdaRia.Comunication
                             usbPid = deviceId.Substring(pidIndex, valueEndIndex - pidIndex);
                         }
 
-                        string str = obj.GetPropertyValue("Caption").ToString();
+                        string caption = obj.GetPropertyValue("Caption").ToString();
 
-                        Trace.WriteLine("Found device : " + str + " [" + deviceId + "]");
+                        Trace.WriteLine("Found device : " + caption + " [" + deviceId + "]");
 
-                        if (str != null)
+                        if (caption != null)
                         {
                             // Keeps the text after the first '(' and drops the last character. For
                             // example, "USB Serial Device (COM7)" becomes "COM7", so the caption
                             // is expected to end with ')'.
-                            int index = str.IndexOf('(');
-                            string str2 = str.Substring(index + 1);
-                            string comName = str2.Remove(str2.Length - 1);
+                            int index = caption.IndexOf('(');
+                            string captionTail = caption.Substring(index + 1);
+                            string comName = captionTail.Remove(captionTail.Length - 1);
                             device_list.Add(new DevicePort.UsbPortInfo(comName, usbPid));
 
                             Trace.WriteLine(k.ToString() + " : " + comName + " [" + usbPid + "]");
@@ -203,9 +203,9 @@ namespace ObdaRia.Comunication
 
         private bool InDevicesList(string comName)
         {
-            for (int index1 = 0; index1 < _devices.Count; index1++)
+            for (int index = 0; index < _devices.Count; index++)
             {
-                if (_devices[index1].Com.Equals(comName))
+                if (_devices[index].Com.Equals(comName))
                 {
                     Trace.WriteLine("Found " + comName + " in Devices List");
                     return true;
@@ -220,9 +220,9 @@ namespace ObdaRia.Comunication
         /// </summary>
         private bool InnexmacroPortsList(string comName, List<DevicePort.UsbPortInfo> list)
         {
-            for (int index1 = 0; index1 < list.Count; index1++)
+            for (int index = 0; index < list.Count; index++)
             {
-                if (list[index1].Com.Equals(comName))
+                if (list[index].Com.Equals(comName))
                 {
                     Trace.WriteLine("Found " + comName + " in nexmacro List");
                     return true;

@@ -208,18 +208,18 @@ namespace ObdaRia.Comunication
                     var chunk = new byte[read];
                     Array.Copy(buffer, 0, chunk, 0, read);
                     var hex = BitConverter.ToString(chunk);
-                    string sHar = "";
+                    string preview = "";
                     try
                     {
-                        sHar = Encoding.UTF8.GetString(chunk);
+                        preview = Encoding.UTF8.GetString(chunk);
                     }
                     catch
                     {
-                        sHar = "<non-utf8>";
+                        preview = "<non-utf8>";
                     }
                     System.Diagnostics.Trace.WriteLine($"NamedPipe RawChunk ({read}): {hex}");
                     Log($"RawChunk ({read}): {hex}");
-                    Log($"RawChunkPreview: {sHar}");
+                    Log($"RawChunkPreview: {preview}");
                 }
                 catch { }
                 pending.AddRange(new ArraySegment<byte>(buffer, 0, read));
@@ -269,7 +269,7 @@ namespace ObdaRia.Comunication
                     }
 
                     // Check if we have full payload
-                    if (pending.Count < (long)(12u + payloadLen)) break; // wait for more data
+                    if (pending.Count < 12u + payloadLen) break; // wait for more data
 
                     // Extract payload
                     var payload = pending.GetRange(12, (int)payloadLen).ToArray();
@@ -321,7 +321,7 @@ namespace ObdaRia.Comunication
                                 if (cmdEl.GetInt32() == 1230)
                                 {
                                     // hand the raw JSON to PcInfo for deferred processing
-                                    ObdaRia.Comunication.PcInfo.SetDataReady(jsonStr);
+                                    PcInfo.SetDataReady(jsonStr);
                                 }
                             }
                             catch { }

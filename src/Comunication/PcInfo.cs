@@ -18,7 +18,7 @@ namespace ObdaRia.Comunication
 {
     public class PcInfo
     {
-        private static bool FirstFun = true;
+        private static bool FirstCall = true;
 
         /// <summary>
         /// JsonInclude makes the public field cmd part of the output; System.Text.Json skips fields
@@ -66,7 +66,7 @@ namespace ObdaRia.Comunication
             return unixTimeStamp;
         }
 
-        static private string PcInfoJasonString;
+        static private string PcInfoJsonString;
 
         static private bool _data_ready = false;
 
@@ -83,9 +83,9 @@ namespace ObdaRia.Comunication
         /// </summary>
         public static void Send(SerialPort COMport)
         {
-            System.Diagnostics.Trace.WriteLine("Send " + PcInfoJasonString);
+            System.Diagnostics.Trace.WriteLine("Send " + PcInfoJsonString);
 
-            int s = PcInfoJasonString.Length;
+            int s = PcInfoJsonString.Length;
             byte[] length = new byte[2];
             length[0] = (byte)(s / 256);
             length[1] = (byte)(s % 256);
@@ -95,18 +95,18 @@ namespace ObdaRia.Comunication
                 {
                     COMport.Write("pcs");
                     COMport.Write(length, 0, 2);
-                    COMport.Write(PcInfoJasonString);
+                    COMport.Write(PcInfoJsonString);
                 }
                 catch (Exception ex)
                 {
-                    DevicePort.WriteLog("write pcs info exception : " + ex.Message.ToString());
+                    DevicePort.WriteLog("write pcs info exception : " + ex.Message);
 
                 }
             }
         }
-        public static void SetDataReady(string pcinfoJasonString)
+        public static void SetDataReady(string pcInfoJsonString)
         {
-            PcInfoJasonString = pcinfoJasonString;
+            PcInfoJsonString = pcInfoJsonString;
             _data_ready = true;
         }
         /// <summary>
@@ -115,11 +115,11 @@ namespace ObdaRia.Comunication
         /// </summary>
         public static void OnSentPcInfo(SerialPort COMport)
         {
-            if (FirstFun)
+            if (FirstCall)
             {
-                PcInfoJasonString = GetTimeOnlyJsonString();
+                PcInfoJsonString = GetTimeOnlyJsonString();
                 Send(COMport);
-                FirstFun = false;
+                FirstCall = false;
             }
             else
             {

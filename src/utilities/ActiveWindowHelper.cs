@@ -122,24 +122,24 @@ namespace ObdaRia.utilities
                     {
                         foreach (var dpc in DPCs)
                         {
-                            int pi = dpc.FindProfileByCaption(activeWindow);
+                            int profileId = dpc.FindProfileByCaption(activeWindow);
                             string deviceId = dpc.GetDeviceId();
-                            var dev = FoundDeviceById(deviceId);
+                            var dev = FindDeviceById(deviceId);
                             if (dev != null)
                             {
                                 // A result above 0 is a match; 0 or less falls back to the default
                                 // profile.
-                                if (pi > 0)
+                                if (profileId > 0)
                                 {
-                                    Trace.WriteLine("["+deviceId+"]为了窗口["+activeWindow+"]需要切换布局到:" + pi.ToString());
-                                    dev.SetActiveProfileId(pi);
+                                    Trace.WriteLine("["+deviceId+"]为了窗口["+activeWindow+"]需要切换布局到:" + profileId.ToString());
+                                    dev.SetActiveProfileId(profileId);
                                 }
                                 else
                                 {
                                     Trace.WriteLine("["+deviceId+ "]为了窗口["+activeWindow+"]没有找到布局");
-                                    pi=settings.DynamicProfileSwithingDefaultProfile;
-                                    Trace.WriteLine("切换到缺省布局" + pi.ToString());
-                                    dev.SetActiveProfileId(pi);
+                                    profileId=settings.DynamicProfileSwithingDefaultProfile;
+                                    Trace.WriteLine("切换到缺省布局" + profileId.ToString());
+                                    dev.SetActiveProfileId(profileId);
                                 }
 
                             }
@@ -153,7 +153,7 @@ namespace ObdaRia.utilities
             }
         }
 
-        private Device FoundDeviceById(string id)
+        private Device FindDeviceById(string id)
         {
             foreach (var dev in Devices)
             {

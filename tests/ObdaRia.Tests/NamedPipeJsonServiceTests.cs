@@ -48,7 +48,7 @@ namespace ObdaRia.Tests
             }
             Assert.False(received.TryTake(out _, 200));
 
-            var stored = typeof(PcInfo).GetField("PcInfoJasonString", BindingFlags.NonPublic | BindingFlags.Static);
+            var stored = typeof(PcInfo).GetField("PcInfoJsonString", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(json, stored.GetValue(null));
         }
     }
