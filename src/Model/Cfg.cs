@@ -127,8 +127,7 @@ namespace ObdaRia.Model
                 // The first line that starts with "Alias" in any case, after leading spaces, and
                 // has text after '=' sets Title. Example: "  alias = Work" gives "Work"; "Alias ="
                 // is skipped because '=' is its last character.
-                bool bRt = l.StartsWith("Alias", StringComparison.OrdinalIgnoreCase);
-                if (bRt == true)
+                if (l.StartsWith("Alias", StringComparison.OrdinalIgnoreCase))
                 {
                     int pos = l.IndexOf('=');
                     if ((pos >= 0) && (pos < l.Length - 1))

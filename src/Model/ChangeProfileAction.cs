@@ -103,8 +103,7 @@ namespace ObdaRia.Model
         {
             // Always true, so both builders always succeed and emit Parameter as it stands, even
             // when it is null or empty.
-            bool ret = true;
-            return ret;
+            return true;
         }
 
         /// <summary>

@@ -310,7 +310,6 @@ namespace ObdaRia.Model
             // Parameter is traced before the lookup, so an unknown key name shows up twice in the
             // trace: here and as "No matching".
             Trace.WriteLine("run " + Parameter);
-            var codes = new List<VirtualKeyCode>();
 
             // Example: Parameter "F13" gives VirtualKeyCode.F13, and "PAGEUP" gives PRIOR; either
             // is sent as a single press and release.
@@ -335,11 +334,9 @@ namespace ObdaRia.Model
         {
             // A null or empty Parameter still yields the header "ACT d " and an empty body line,
             // and the method still returns true.
-            string scriptline = "";
             ClearScript();
             InsertConfigScriptLine("ACT d" + " " + Parameter);
-            scriptline += Parameter;
-            InsertConfigScriptLine(scriptline);
+            InsertConfigScriptLine(Parameter);
             PrintConfigScript();
 
             return true;
@@ -350,10 +347,8 @@ namespace ObdaRia.Model
         public override bool ConstructDeviceScript()
         {
             // The device script is the single Parameter line, the same key name that Run looks up.
-            string scriptline = "";
             ClearDeviceScript();
-            scriptline = Parameter;
-            InsertDeviceScriptLine(scriptline);
+            InsertDeviceScriptLine(Parameter);
 
             PrintDeviceScript();
 

@@ -110,16 +110,13 @@ namespace ObdaRia.Model
         {
             int width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             int height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
-            
-            double dxpos = (double)xpos;
-            double dypos = (double)ypos;
 
 
             // Scales pixels to the 0 to 65535 absolute range that MoveMouseTo takes, measured
             // against the primary screen only. For example, x 960 on a 1920-wide screen gives 960
             // * 65535 / 1920 = 32767.5, about mid-screen.
-            double dx = dxpos * 65535 / width;
-            double dy = dypos * 65535 / height;
+            double dx = xpos * 65535 / width;
+            double dy = ypos * 65535 / height;
             sim.Mouse.MoveMouseTo(dx, dy);
         }
 

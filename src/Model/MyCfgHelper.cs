@@ -240,7 +240,7 @@ namespace ObdaRia.Model
                     System.Diagnostics.Trace.WriteLine(cfg.Title + " --> " + valid_title);
 
                     //在根目录下创建导出目录并拷贝
-                    string export_dir = RootDir + "\\export";
+                    string export_dir = RootDir + "\\" + EXPORT_DIR;
                     Directory.CreateDirectory(export_dir);
 
                     string dst_cfg_path = export_dir + "\\" + valid_title + ".txt";

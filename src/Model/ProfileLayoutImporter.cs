@@ -21,18 +21,18 @@ namespace ObdaRia.Model
 		public static void CopyToDevice(string sourceDirectory, string dstDevId, int dstProfileId, string iconDeviceId = null)
 		{
 			string root = Utilities.GetExecutableDir();
-			string configDir = System.IO.Path.Combine(root, "configs", dstDevId);
-			string iconDir = System.IO.Path.Combine(root, "app_icons", dstDevId);
+			string configDir = System.IO.Path.Combine(root, MyCfgHelper.CFG_DIR, dstDevId);
+			string iconDir = System.IO.Path.Combine(root, MyCfgHelper.ICON_DIR, dstDevId);
 			System.IO.Directory.CreateDirectory(configDir);
 			System.IO.Directory.CreateDirectory(iconDir);
 
 			// A non-empty iconDeviceId takes the icons from that device's app_icons folder instead
 			// of the preset folder.
 			string iconSourceDir = !string.IsNullOrEmpty(iconDeviceId)
-				? System.IO.Path.Combine(root, "app_icons", iconDeviceId)
+				? System.IO.Path.Combine(root, MyCfgHelper.ICON_DIR, iconDeviceId)
 				: sourceDirectory;
 
-			for (int k = 1; k <= 18; k++)
+			for (int k = 1; k <= Comunication.Device.MAX_KEY_CONTROLS; k++)
 			{
 				string srcCfg = System.IO.Path.Combine(sourceDirectory, $"profile_1_key_{k}.txt");
 				string dstCfg = System.IO.Path.Combine(configDir, $"profile_{dstProfileId}_key_{k}.txt");

@@ -129,16 +129,16 @@ namespace ObdaRia.Model
 		/// </summary>
 		private string ReplaceModifier(string input)
 		{
-			string output1;
-			output1 = input.Replace(str_modifier_ctrl_left, sc_modifier_ctrl_left);
-			output1 = output1.Replace(str_modifier_shift_left, sc_modifier_shift_left);
-			output1 = output1.Replace(str_modifier_alt_left, sc_modifier_alt_left);
-			output1 = output1.Replace(str_modifier_meta_left, sc_modifier_meta_left);
-			output1 = output1.Replace(str_modifier_ctrl_right, sc_modifier_ctrl_right);
-			output1 = output1.Replace(str_modifier_shift_right, sc_modifier_shift_right);
-			output1 = output1.Replace(str_modifier_alt_right, sc_modifier_alt_right);
-			output1 = output1.Replace(str_modifier_meta_right, sc_modifier_meta_right);
-			return output1;
+			string output;
+			output = input.Replace(str_modifier_ctrl_left, sc_modifier_ctrl_left);
+			output = output.Replace(str_modifier_shift_left, sc_modifier_shift_left);
+			output = output.Replace(str_modifier_alt_left, sc_modifier_alt_left);
+			output = output.Replace(str_modifier_meta_left, sc_modifier_meta_left);
+			output = output.Replace(str_modifier_ctrl_right, sc_modifier_ctrl_right);
+			output = output.Replace(str_modifier_shift_right, sc_modifier_shift_right);
+			output = output.Replace(str_modifier_alt_right, sc_modifier_alt_right);
+			output = output.Replace(str_modifier_meta_right, sc_modifier_meta_right);
+			return output;
 		}
 
 		/// <summary>
@@ -147,38 +147,38 @@ namespace ObdaRia.Model
 		/// </summary>
 		private string ReplaceSpecial(string input)
 		{
-			string output1;
-			output1 = input.Replace(str_arrow_up, sc_arrow_up);
-			output1 = output1.Replace(str_arrow_down, sc_arrow_down);
-			output1 = output1.Replace(str_arrow_left, sc_arrow_left);
-			output1 = output1.Replace(str_arrow_right, sc_arrow_right);
-			output1 = output1.Replace(str_page_down, sc_page_down);
-			output1 = output1.Replace(str_end, sc_end);
-			output1 = output1.Replace(str_delete, sc_delete);
-			output1 = output1.Replace(str_page_up, sc_page_up);
-			output1 = output1.Replace(str_home, sc_home);
-			output1 = output1.Replace(str_insert, sc_insert);
-			output1 = output1.Replace(str_pause, sc_pause);
-			output1 = output1.Replace(str_scroll_lock, sc_scroll_lock);
-			output1 = output1.Replace(str_print_scr, sc_print_scr);
-			output1 = output1.Replace(str_f12, sc_f12);
-			output1 = output1.Replace(str_f11, sc_f11);
-			output1 = output1.Replace(str_f10, sc_f10);
-			output1 = output1.Replace(str_f9, sc_f9);
-			output1 = output1.Replace(str_f8, sc_f8);
-			output1 = output1.Replace(str_f7, sc_f7);
-			output1 = output1.Replace(str_f6, sc_f6);
-			output1 = output1.Replace(str_f5, sc_f5);
-			output1 = output1.Replace(str_f4, sc_f4);
-			output1 = output1.Replace(str_f3, sc_f3);
-			output1 = output1.Replace(str_f2, sc_f2);
-			output1 = output1.Replace(str_f1, sc_f1);
-			output1 = output1.Replace(str_enter, sc_enter);
-			output1 = output1.Replace(str_escape, sc_escape);
-			output1 = output1.Replace(str_backspace, sc_backspace);
-			output1 = output1.Replace(str_tab, sc_tab);
-			output1 = output1.Replace(str_space, sc_space);
-			return output1;
+			string output;
+			output = input.Replace(str_arrow_up, sc_arrow_up);
+			output = output.Replace(str_arrow_down, sc_arrow_down);
+			output = output.Replace(str_arrow_left, sc_arrow_left);
+			output = output.Replace(str_arrow_right, sc_arrow_right);
+			output = output.Replace(str_page_down, sc_page_down);
+			output = output.Replace(str_end, sc_end);
+			output = output.Replace(str_delete, sc_delete);
+			output = output.Replace(str_page_up, sc_page_up);
+			output = output.Replace(str_home, sc_home);
+			output = output.Replace(str_insert, sc_insert);
+			output = output.Replace(str_pause, sc_pause);
+			output = output.Replace(str_scroll_lock, sc_scroll_lock);
+			output = output.Replace(str_print_scr, sc_print_scr);
+			output = output.Replace(str_f12, sc_f12);
+			output = output.Replace(str_f11, sc_f11);
+			output = output.Replace(str_f10, sc_f10);
+			output = output.Replace(str_f9, sc_f9);
+			output = output.Replace(str_f8, sc_f8);
+			output = output.Replace(str_f7, sc_f7);
+			output = output.Replace(str_f6, sc_f6);
+			output = output.Replace(str_f5, sc_f5);
+			output = output.Replace(str_f4, sc_f4);
+			output = output.Replace(str_f3, sc_f3);
+			output = output.Replace(str_f2, sc_f2);
+			output = output.Replace(str_f1, sc_f1);
+			output = output.Replace(str_enter, sc_enter);
+			output = output.Replace(str_escape, sc_escape);
+			output = output.Replace(str_backspace, sc_backspace);
+			output = output.Replace(str_tab, sc_tab);
+			output = output.Replace(str_space, sc_space);
+			return output;
 		}
 
 		/// <summary>
@@ -433,9 +433,7 @@ namespace ObdaRia.Model
 			}
 			else
 			{
-				VirtualKeyCode skc;
-				found = _special_to_vk_code(stroke, out skc);
-				kc = skc;
+				found = _special_to_vk_code(stroke, out kc);
 			}
 			return found;
 		}
@@ -608,12 +606,12 @@ namespace ObdaRia.Model
 			_has_modifier_shift = false;
 			_has_modifier_windows_or_command = false;
 			string[] tokens = this.Parameter.Split(" ");
-			int valid_token_plus_one = 0;
+			int index = 0;
 			foreach (string token in tokens)
 			{
-				Trace.WriteLine("token[" + valid_token_plus_one + "] : " + tokens[valid_token_plus_one]);
+				Trace.WriteLine("token[" + index + "] : " + token);
 				AddModifier(token);
-				valid_token_plus_one++;
+				index++;
 			}
 			int num_of_modifier = GetModifierNum();
 			// A trailing space, as SynParameter leaves when no key is set, gives an empty last
@@ -644,10 +642,7 @@ namespace ObdaRia.Model
 		/// </summary>
 		public override bool ConstructDeviceScript()
 		{
-			string parameter = "";
 			ClearDeviceScript();
-			parameter += GetModifierPart();
-			parameter += GetKeyStrokePart();
 			Trace.WriteLine("Device Script : " + this.Parameter);
 			InsertDeviceScriptLine(this.Parameter);
 			PrintDeviceScript();
