@@ -367,8 +367,8 @@ namespace ObdaRia.ModelView
         }
         public void Profile_Selection_Changed(object sender, SelectionChangedEventArgs e)
         {
-            var val = sender as ListBox;
-            _profile = val?.SelectedItem as Profile;
+            var listBox = sender as ListBox;
+            _profile = listBox?.SelectedItem as Profile;
             // With no profile or no config, the rows are rebuilt from null.
             if (_profile == null || Dpc == null)
             {

@@ -149,7 +149,7 @@ namespace ObdaRia.ModelView
         /// </summary>
         private void UpdateSelection(ComboData data)
         {
-            _selectedSpecialKeyScriptKeyword = data.ScriptKeyword; ;
+            _selectedSpecialKeyScriptKeyword = data.ScriptKeyword;
             _selectedSpecialKeyHidCode = data.HidCode;
             _selected = true;
         }

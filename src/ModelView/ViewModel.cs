@@ -266,8 +266,7 @@ namespace ObdaRia.ModelView
             // malformed file makes Load throw.
             if (File.Exists(savedPath))
             {
-                var path = savedPath;
-                string text = File.ReadAllText(path);
+                string text = File.ReadAllText(savedPath);
                 // Deserialize returns a new object, so values are copied into this one field by
                 // field; a newly added setting must also be copied here or it is saved but never
                 // reloaded.
@@ -285,7 +284,6 @@ namespace ObdaRia.ModelView
                 }
                 EnableDynamicProfileSwitching = inst.EnableDynamicProfileSwitching;
                 DynamicProfileSwithingDefaultProfile = inst.DynamicProfileSwithingDefaultProfile;
-                // assign values
                 AutoResetDeviceWhenLaunch = inst.AutoResetDeviceWhenLaunch;
                 RgbMode = inst.RgbMode;
                 RgbColorR = inst.RgbColorR;
