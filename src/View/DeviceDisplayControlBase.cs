@@ -404,10 +404,10 @@ namespace ObdaRia.View
             // KnobKeyDeviceDisplayControl, and any unlisted character yields the key layout.
             switch (device.Type[0])
             {
-                case '5':
-                case 'b':
+                case Device.device_type_single_knob:
+                case Device.device_type_single_knob_v2:
                     return new KnobDeviceDisplayControl();
-                case '6':
+                case Device.device_type_12_key_2_knob:
                     return new KnobKeyDeviceDisplayControl();
                 default:
                     return new KeyDeviceDisplayControl();

@@ -177,13 +177,13 @@ namespace ObdaRia.View
             if (LocalData == null)
                 return;
 
-            string? clkBtn = btn?.Content?.ToString();
-            int sndKeyId = -1;
+            string? content = btn?.Content?.ToString();
+            int newKeyId = -1;
 
             // The id comes from the button's Content text, "1" to "12" in the layout. Content that
             // is missing or not numeric stores -1, and -1 is still raised.
-            if (clkBtn != null && int.TryParse(clkBtn, out sndKeyId))
-                LocalData.key_id = sndKeyId;
+            if (content != null && int.TryParse(content, out newKeyId))
+                LocalData.key_id = newKeyId;
             else
                 LocalData.key_id = -1;
 
@@ -198,8 +198,7 @@ namespace ObdaRia.View
             // with no matching Image is skipped.
             for (int i = 1; i <= 18; i++)
             {
-                var keyId = i;
-                var iconModel = new KeyIcon(profileId, keyId, deviceId);
+                var iconModel = new KeyIcon(profileId, i, deviceId);
                 var image = FindName($"key_icon_{i}") as Image;
                 if (image != null)
                 {
